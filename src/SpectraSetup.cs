@@ -182,7 +182,7 @@ internal sealed class SetupForm : Form
         {
             client.Timeout = TimeSpan.FromMinutes(15);
             using (HttpResponseMessage response = await client.GetAsync(
-                Program.SetupUrl, HttpCompletionOption.ResponseHeadersRead))
+                Environment.GetEnvironmentVariable("SPECTRA_SETUP_URL") ?? Program.SetupUrl, HttpCompletionOption.ResponseHeadersRead))
             {
                 response.EnsureSuccessStatusCode();
                 // Without a Content-Length the total is 0; the bar then runs as a marquee and the
