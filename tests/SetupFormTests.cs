@@ -87,7 +87,7 @@ public sealed class SetupFormTests : IDisposable
                 await Until(() => button.Enabled);
                 Assert.Contains("404", Field<Label>(form, "_status").Text);
                 Assert.Equal("Retry", button.Text);
-                Assert.False(File.Exists(Path.Combine(_setupFolder, "Spectra-Setup-0.1.61.exe")));
+                Assert.False(File.Exists(Path.Combine(_setupFolder, Program.SetupFileName)));
 
                 button.PerformClick();
                 await Until(() => button.Enabled);
@@ -96,7 +96,7 @@ public sealed class SetupFormTests : IDisposable
             });
         }
         Assert.Equal(2, requests);
-        Assert.Empty(Directory.GetFiles(_setupFolder, "Spectra-Setup-0.1.61.exe*"));
+        Assert.Empty(Directory.GetFiles(_setupFolder, Program.SetupFileName + "*"));
     }
 
     [Fact]
@@ -168,7 +168,7 @@ public sealed class SetupFormTests : IDisposable
         RunForm(async delegate (SetupForm form)
         {
             await Until(() => Field<Button>(form, "_button").Text == "Retry");
-            string standIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Spectra-Setup-0.1.61.exe");
+            string standIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Program.SetupFileName);
             typeof(SetupForm).GetField("_setupPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, standIn);
             await (Task)typeof(SetupForm).GetMethod("InstallAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
             await then(form);
@@ -281,7 +281,7 @@ public sealed class SetupFormTests : IDisposable
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Environment.SetEnvironmentVariable("SPECTRA_SETUP_URL", "http://127.0.0.1:" + port + "/Spectra-Setup-0.1.61.exe");
+        Environment.SetEnvironmentVariable("SPECTRA_SETUP_URL", "http://127.0.0.1:" + port + "/" + Program.SetupFileName);
         return port;
     }
 

@@ -28,13 +28,10 @@ internal static class Program
         {
             Log(log, "Setup started: " + string.Join(" ", args));
             Directory.CreateDirectory(folder);
-            foreach (string name in new string[] { "Spectra.exe" })
-            {
-                string target = Path.Combine(folder, name);
-                // The line SetupForm.ReadProgress counts, written before the copy as Inno Setup does.
-                Log(log, "Installing the file: " + target);
-                File.Copy(Path.Combine(source, name), target, true);
-            }
+            string target = Path.Combine(folder, "Spectra.exe");
+            // The line SetupForm.ReadProgress counts, written before the copy as Inno Setup does.
+            Log(log, "Installing the file: " + target);
+            File.Copy(Path.Combine(source, "Spectra.exe"), target, true);
             Log(log, "Installation process succeeded.");
             return 0;
         }
